@@ -47,9 +47,9 @@ public sealed record RetrievalError(string Summary, IReadOnlyList<string> Reason
         // takes precedence over a 401.
         var kind = (Find<AuthenticationException>(exception), Find<HttpRequestException>(exception)) switch
         {
-            ({ }, _) => RetrievalErrorKind.Certificate,
-            (_, { StatusCode: HttpStatusCode.Unauthorized }) => RetrievalErrorKind.Credentials,
-            _ => RetrievalErrorKind.None,
+            ({ }, _) => RetrievalErrorKind.CertificateRejected,
+            (_, { StatusCode: HttpStatusCode.Unauthorized }) => RetrievalErrorKind.Unauthorized,
+            _ => RetrievalErrorKind.Other,
         };
         return new RetrievalError(summary, reasons, kind);
     }

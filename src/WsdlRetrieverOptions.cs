@@ -17,10 +17,10 @@ public sealed class WsdlRetrieverOptions
     public bool IgnoreCertificateErrors { get; init; }
 
     /// <summary>Creates the HTTP client used to download documents. Ownership of the returned client passes to the retriever.</summary>
-    public Func<ICredentials?, HttpClient>? CreateHttpClient { get; }
+    public Func<ICredentials?, HttpClient>? CreateHttpClient { get; init; }
 
     /// <summary>Called for each HTTP request.</summary>
-    public Action<HttpRequestMessage>? ConfigureRequest { get; }
+    public Action<HttpRequestMessage>? ConfigureRequest { get; init; }
 
     /// <summary>Called before each document is loaded.</summary>
     public Action<Uri>? Downloading { get; init; }
