@@ -89,7 +89,7 @@ public sealed partial class WsdlRetriever
     {
         private readonly LocalFileNames fileNames = new("Entry.wsdl");
         private readonly List<RetrievedFile> files = [];
-        private readonly Dictionary<(string app, string ns), string> importedSchemas = [];
+        private readonly Dictionary<(string location, string ns), string> importedSchemas = [];
         private readonly Dictionary<string, string> importedWsdls = new(StringComparer.Ordinal);
 
         private ICredentials? credentials = options.Credentials;
@@ -190,11 +190,11 @@ public sealed partial class WsdlRetriever
                     return await ParseAsync(stream, response.RequestMessage?.RequestUri ?? url);
                 }
 
-                var request2 = await options.RequestCredentials(new CredentialsRequest(url, attempt), cancellationToken);
-                if (request2 is null)
+                var suppliedCredentials = await options.RequestCredentials(new CredentialsRequest(url, attempt), cancellationToken);
+                if (suppliedCredentials is null)
                     throw new HttpRequestException($"{url} requires authentication: 401 (Unauthorized).", inner: null, HttpStatusCode.Unauthorized);
 
-                credentials = request2;
+                credentials = suppliedCredentials;
                 // The handler's credentials are fixed when it is built, so the client is dropped
                 // and the next attempt builds one with the new credentials.
                 client!.Dispose();
