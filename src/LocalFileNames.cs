@@ -18,17 +18,16 @@ internal sealed partial class LocalFileNames(params string[] reserved)
         // Only runs of ASCII letters, digits and dots survive, and each other run becomes one
         // underscore.
         var name = string.Join('_', NamePart().Matches(location).Select(match => match.Value));
-        var path = name;
-        if (path.Length > 150)
+        if (name.Length > 150)
         {
-            path = path[..150];
+            name = name[..150];
         }
         // Trimmed after truncation, so a 150-character cut ending in dots still yields no trailing
         // dot.
-        path = path.TrimEnd('.');
+        name = name.TrimEnd('.');
 
         // A location with no letters, digits or dots falls back to "file".
-        return path.Length == 0 ? "file" : path;
+        return name.Length == 0 ? "file" : name;
     }
 
     /// <summary>Reserves a name for a WSDL location that is not yet in use,
@@ -40,12 +39,8 @@ internal sealed partial class LocalFileNames(params string[] reserved)
         var candidate = name;
         // Candidates are name, 1name, 2name and so on, compared case-insensitively, so reserved
         // names are never returned.
-        for (
-            int suffix = 1;
-            used.Contains(candidate);
-            candidate = suffix + name, suffix++
-        )
-        { }
+        for (var suffix = 1; used.Contains(candidate); suffix++)
+            candidate = suffix + name;
 
         used.Add(candidate);
         return candidate;

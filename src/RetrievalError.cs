@@ -17,12 +17,12 @@ public sealed record RetrievalError(string Summary, IReadOnlyList<string> Reason
     {
         string summary;
         Exception? detail = exception;
-        if (exception is LoadExternalFileException)
+        if (exception is LoadExternalFileException loadException)
         {
-            summary = "The WSDL references a file that cannot be loaded: " + ((LoadExternalFileException)exception).Filename;
+            summary = "The WSDL references a file that cannot be loaded: " + loadException.Filename;
             // The wrapper's own message is skipped because the summary already names the file; a
             // missing inner exception leaves no reasons.
-            detail = ((LoadExternalFileException)exception).InnerException;
+            detail = loadException.InnerException;
         }
         else if (exception is XmlException)
         {

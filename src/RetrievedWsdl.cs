@@ -27,15 +27,14 @@ public sealed class RetrievedWsdl
         // leaveOpen keeps the caller's stream usable; the central directory is written on
         // disposal, so the archive is complete only when this method returns.
         using var archive = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true);
-        var entries = Files;
-        for (var index = 0; index < entries.Count; index++)
+        foreach (var file in Files)
         {
             // Entries follow Files order, so the top-level document comes first.
-            var entry = archive.CreateEntry(entries[index].Name, CompressionLevel.Optimal);
+            var entry = archive.CreateEntry(file.Name, CompressionLevel.Optimal);
             // Each entry stream is disposed before the next CreateEntry, since Create mode allows
             // only one open entry.
             using var stream = await entry.OpenAsync(cancellationToken);
-            await entries[index].Document.SaveAsync(stream, SaveOptions.None, cancellationToken);
+            await file.Document.SaveAsync(stream, SaveOptions.None, cancellationToken);
         }
     }
 

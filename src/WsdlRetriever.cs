@@ -177,7 +177,7 @@ public sealed partial class WsdlRetriever
                 options.ConfigureRequest?.Invoke(request);
 
                 // The body is streamed into the parser rather than buffered first.
-                using var response = await client!.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 
                 if (response.StatusCode != HttpStatusCode.Unauthorized || options.RequestCredentials is null)
                 {
@@ -197,7 +197,7 @@ public sealed partial class WsdlRetriever
                 credentials = suppliedCredentials;
                 // The handler's credentials are fixed when it is built, so the client is dropped
                 // and the next attempt builds one with the new credentials.
-                client!.Dispose();
+                client.Dispose();
                 client = null;
             }
         }
