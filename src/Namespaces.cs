@@ -3,7 +3,7 @@ using System.Xml.Linq;
 namespace EasyWsdl.Clients.Retriever;
 
 /// <summary>
-/// Gets the namespace.
+/// The XML namespaces of the WSDL and schema elements that the retriever reads.
 /// </summary>
 public class Namespaces
 {

@@ -34,7 +34,7 @@ public sealed partial class WsdlRetriever
         this.options = options ?? new WsdlRetrieverOptions();
 
     /// <summary>Retrieves a WSDL document and the documents it imports.</summary>
-    /// <para><paramref name="location"/> must be an http or https URL or an absolute file-system path.</para>
+    /// <remarks><paramref name="location"/> must be an http or https URL or an absolute file-system path.</remarks>
     public async Task<RetrievedWsdl> RetrieveAsync(Uri location, CancellationToken cancellationToken = default)
     {
         // Disposing the retrieval disposes whichever client it created.
@@ -43,7 +43,7 @@ public sealed partial class WsdlRetriever
     }
 
     /// <summary>Resolves a WSDL location or file-system path into an absolute URL or file URL.</summary>
-    /// <para>Unsupported URL schemes such as ftp: are rejected.</para>
+    /// <remarks>Unsupported URL schemes such as ftp: are rejected.</remarks>
     public static Uri ResolveLocation(string location)
     {
         if (Uri.TryCreate(location, UriKind.Absolute, out var absolute))
