@@ -66,8 +66,8 @@ public sealed class WsdlRetrieverTests : IDisposable
 
         // LocalFileNames keeps the runs of letters, digits and dots of each location.
         var prefix = "file_" + folder.Trim('/').Replace('/', '_');
-        Assert.Equal(["Entry.wsdl", prefix + "_sub_second.wsdl", prefix + "_a.xsd", prefix + "_xsd_b.xsd", prefix + "_c.xsd"], wsdl.Files.Select(file => file.Name));
         var names = wsdl.Files.Select(file => file.Name).ToList();
+        Assert.Equal(["Entry.wsdl", prefix + "_sub_second.wsdl", prefix + "_a.xsd", prefix + "_xsd_b.xsd", prefix + "_c.xsd"], names);
         Assert.All(wsdl.Files.SelectMany(References), reference => Assert.Contains(reference, names));
     }
 
